@@ -189,18 +189,27 @@ namespace mcrobot
 
             // Only files directly in the epg folder are deleted and subfolders are left alone,
             // which is why prefs\epg.xml is removed separately below. A missing epg folder throws
-            // out of this method before StartMCE runs.
+            // out of this method before StartMCE runs. Each delete is guarded on its own, so a file
+            // that is still held open is skipped and the shell is still restarted.
             string[] File = Directory.GetFiles(windowspath + "\\Microsoft\\eHome\\epg");
             foreach (string FileName in File)
             {
                 //If File
                 if (System.IO.File.Exists(FileName))
                 {
-                    System.IO.File.Delete(FileName);
+                    try
+                    {
+                        System.IO.File.Delete(FileName);
+                    }
+                    catch { }
 
                 }
             }
-            if (System.IO.File.Exists(windowspath + "\\Microsoft\\eHome\\epg\\prefs\\epg.xml")) System.IO.File.Delete(windowspath + "\\Microsoft\\eHome\\epg\\prefs\\epg.xml");
+            try
+            {
+                if (System.IO.File.Exists(windowspath + "\\Microsoft\\eHome\\epg\\prefs\\epg.xml")) System.IO.File.Delete(windowspath + "\\Microsoft\\eHome\\epg\\prefs\\epg.xml");
+            }
+            catch { }
             StartMCE();
         }
 
@@ -220,7 +229,7 @@ namespace mcrobot
 
 
             //Delete Database File
-            string userpath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string userpath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
             // Directory.GetFiles throws when the folder does not exist, and nothing in this method
             // catches it, so the shell is then not restarted.
@@ -304,7 +313,8 @@ namespace mcrobot
             //Open the Key
             regkey = regkey.CreateSubKey("SOFTWARE\\DalveBex\\MCECustomizer");
             //determine the path from the registry
-            Process.Start(windir + "\\eHome\\ehshell.exe", regkey.GetValue("path").ToString() + "\\mcecustomizer.mcl");
+            Process.Start(windir + "\\eHome\\ehshell.exe", "\"" + regkey.GetValue("path").ToString() + "\\mcecustomizer.mcl\"");
+            regkey.Close();
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ public class Form1Tests : IDisposable
 {
     static readonly string WinDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "windir");
     static readonly string Config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config");
+    static readonly string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
     static readonly string Log = WinDir + "/calls.log";
     static readonly string ErrorLog = WinDir + "/System32/config/Media Ce.evt";
     static readonly string Shared = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Microsoft";
@@ -26,12 +27,14 @@ public class Form1Tests : IDisposable
         Environment.SetEnvironmentVariable("WINDIR", WinDir);
         Environment.SetEnvironmentVariable("PATH", WinDir + "/System32:" + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
     }
 
     public Form1Tests()
     {
         File.Delete(Log);
         Clear(Config);
+        Clear(Data);
         Clear(WinDir + "/System32/config");
     }
 
@@ -136,12 +139,27 @@ public class Form1Tests : IDisposable
         AssertCallsInAnyOrder(Calls(), KillsAndShell);
         Assert.Equal(new[] { epg + "/cache/keep.dat", epg + "/prefs/other.xml" },
             Directory.GetFiles(epg, "*", SearchOption.AllDirectories).OrderBy(file => file));
+
+        // Linux deletes a file that is held open, so an immutable one stands in for it.
+        File.Delete(Log);
+        Make(epg + "/guide.dat", epg + "/listings.dat");
+        Process.Start("chattr", "+i \"" + epg + "/guide.dat\"").WaitForExit();
+        try
+        {
+            Assert.Equal(0, Run("ResetEPGData"));
+        }
+        finally
+        {
+            Process.Start("chattr", "-i \"" + epg + "/guide.dat\"").WaitForExit();
+        }
+        AssertCallsInAnyOrder(Calls(), KillsAndShell);
+        Assert.False(File.Exists(epg + "/listings.dat"));
     }
 
     [Fact]
     public void ResetWMPLibrary_DeletesOnlyCurrentDatabaseFilesThenStartsShell()
     {
-        string player = Config + "/Microsoft/Media Player";
+        string player = Data + "/Microsoft/Media Player";
         Make(player + "/CurrentDatabase_372.wmdb", player + "/CurrentDatabase_59R.wmdb", player + "/LocalMLS_3.wmdb");
 
         Run("ResetWMPLibrary");
@@ -195,7 +213,7 @@ public class Form1Tests : IDisposable
     [Fact]
     public void StartMCECustomizer_StartsShellWithCustomizerFromRegistryPath()
     {
-        using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\DalveBex\\MCECustomizer")) key.SetValue("path", "/srv/customizer");
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\DalveBex\\MCECustomizer")) key.SetValue("path", "/srv/media customizer");
         try
         {
             Form1.StartMCECustomizer();
@@ -205,8 +223,8 @@ public class Form1Tests : IDisposable
             Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\DalveBex");
         }
 
-        // Mono splits the argument by shell rules, so the backslash before the file name is dropped.
-        Assert.Equal(new[] { "ehshell.exe /srv/customizermcecustomizer.mcl" }, WaitForCalls(1));
+        // The path is quoted as one argument, so its space and the backslash before the file name stay.
+        Assert.Equal(new[] { "ehshell.exe /srv/media customizer\\mcecustomizer.mcl" }, WaitForCalls(1));
     }
 
     [Fact]
