@@ -46,13 +46,13 @@ namespace mcrobot
             // argument, or none at all, exits without doing anything and without showing the form.
             if (param.Length > 0)
             {
-                if (param[0].ToString() == "ResetCurrentMCEConfiguration") ResetCurrentMCEConfiguration();
+                if (param[0] == "ResetCurrentMCEConfiguration") ResetCurrentMCEConfiguration();
                 // A prefix match is used here because the names of the sections to reinstall are
                 // appended to this command.
-                if (param[0].ToString().StartsWith("ReinstallNotCorrectWorkingMCEComponents")) ReinstallNotCorrectWorkingMCEComponents(param[0].ToString());
-                if (param[0].ToString() == "ResetEPGData") ResetEPGData();
-                if (param[0].ToString() == "ResetWMPLibrary") ResetWMPLibrary();
-                if (param[0].ToString() == "ResetMCEErrorLog") ResetMCEErrorLog();
+                if (param[0].StartsWith("ReinstallNotCorrectWorkingMCEComponents")) ReinstallNotCorrectWorkingMCEComponents(param[0]);
+                if (param[0] == "ResetEPGData") ResetEPGData();
+                if (param[0] == "ResetWMPLibrary") ResetWMPLibrary();
+                if (param[0] == "ResetMCEErrorLog") ResetMCEErrorLog();
             }
         }
 
