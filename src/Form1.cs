@@ -191,15 +191,15 @@ namespace mcrobot
             // which is why prefs\epg.xml is removed separately below. A missing epg folder throws
             // out of this method before StartMCE runs. Each delete is guarded on its own, so a file
             // that is still held open is skipped and the shell is still restarted.
-            string[] File = Directory.GetFiles(windowspath + "\\Microsoft\\eHome\\epg");
-            foreach (string FileName in File)
+            string[] files = Directory.GetFiles(windowspath + "\\Microsoft\\eHome\\epg");
+            foreach (string file in files)
             {
                 //If File
-                if (System.IO.File.Exists(FileName))
+                if (File.Exists(file))
                 {
                     try
                     {
-                        System.IO.File.Delete(FileName);
+                        File.Delete(file);
                     }
                     catch { }
 
@@ -207,7 +207,7 @@ namespace mcrobot
             }
             try
             {
-                if (System.IO.File.Exists(windowspath + "\\Microsoft\\eHome\\epg\\prefs\\epg.xml")) System.IO.File.Delete(windowspath + "\\Microsoft\\eHome\\epg\\prefs\\epg.xml");
+                if (File.Exists(windowspath + "\\Microsoft\\eHome\\epg\\prefs\\epg.xml")) File.Delete(windowspath + "\\Microsoft\\eHome\\epg\\prefs\\epg.xml");
             }
             catch { }
             StartMCE();
@@ -233,22 +233,22 @@ namespace mcrobot
 
             // Directory.GetFiles throws when the folder does not exist, and nothing in this method
             // catches it, so the shell is then not restarted.
-            string[] File = Directory.GetFiles(userpath + "\\Microsoft\\Media Player");
-            string filepath = userpath + "\\Microsoft\\Media Player";
+            string[] files = Directory.GetFiles(userpath + "\\Microsoft\\Media Player");
+            string folderpath = userpath + "\\Microsoft\\Media Player";
             string filename;
-            foreach (string FileName in File)
+            foreach (string file in files)
             {
                 // GetFiles returns full paths under the folder that was passed, so cutting the
                 // folder length plus one separator leaves only the bare file name for the prefix
                 // test.
-                filename = FileName.Substring(filepath.Length + 1);
+                filename = file.Substring(folderpath.Length + 1);
                 if (filename.StartsWith("CurrentDatabase"))
                 {
                     try
                     {
                         // Each delete is guarded on its own, so a file that is locked or missing
                         // is skipped and the rest are still removed.
-                        System.IO.File.Delete(FileName);
+                        File.Delete(file);
                     }
                     catch { }
                 }
@@ -280,7 +280,7 @@ namespace mcrobot
                 {
                     // The log delete has its own handler, so a failed delete still leads on to the
                     // restart below.
-                    if (System.IO.File.Exists(windir + "\\System32\\config\\Media Ce.evt")) System.IO.File.Delete(windir + "\\System32\\config\\Media Ce.evt");
+                    if (File.Exists(windir + "\\System32\\config\\Media Ce.evt")) File.Delete(windir + "\\System32\\config\\Media Ce.evt");
                 }
                 catch
                 {
