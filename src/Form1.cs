@@ -115,7 +115,6 @@ namespace mcrobot
             Process.Start(processInfo3);
 
             string windir = Environment.GetEnvironmentVariable("WINDIR");
-            string programfiles = Environment.GetEnvironmentVariable("PROGRAMFILES");
 
             try
             {
@@ -273,7 +272,6 @@ namespace mcrobot
                 Process.Start(processInfo3);
 
                 string windir = Environment.GetEnvironmentVariable("WINDIR");
-                string programfiles = Environment.GetEnvironmentVariable("PROGRAMFILES");
 
 
                 try
@@ -338,7 +336,6 @@ namespace mcrobot
             Process.Start(processInfo2);
 
             string windir = Environment.GetEnvironmentVariable("WINDIR");
-            string programfiles = Environment.GetEnvironmentVariable("PROGRAMFILES");
 
             // LastIndexOf is used here only as a test for whether the code appears at all.
             if (parameter.LastIndexOf("ASA") != -1) Process.Start(windir + "\\eHome\\medctrro.exe", " tv:showicons");
